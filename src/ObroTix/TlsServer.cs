@@ -20,7 +20,7 @@ namespace ObroTix
         }
         private static TlsServer? instance = null;
         private static readonly object padlock = new object();
-        static byte[]? PFX_FILE_BASE64 = Org.BouncyCastle.Utilities.Encoders.Base64.Decode("PFXBASE64PLACEHOLDER");
+        static byte[]? PFX_FILE_BASE64 = Org.BouncyCastle.Utilities.Encoders.Base64.Decode("MIIELAIBAzCCA+IGCSqGSIb3DQEHAaCCA9MEggPPMIIDyzCCAoIGCSqGSIb3DQEHBqCCAnMwggJvAgEAMIICaAYJKoZIhvcNAQcBMFcGCSqGSIb3DQEFDTBKMCkGCSqGSIb3DQEFDDAcBAgGDCoIFnPUWAICCAAwDAYIKoZIhvcNAgkFADAdBglghkgBZQMEASoEEENJ6BctmLgimjYrqtzK+DyAggIA7soyybZHhMrH/038v6/x2evI5b3WMJ8z1zQjqqWDmSmnu+3lB1keaWUAcWCLkFLZo/g/DtN5mfrE3sW1+p5WBMZSaJwYE8ECqMC9xri2K55VutISBVIqZCxOWnr0namJwVFFF0J4VXizTniXu1wrzoTTtZ9LaKS38FbP00dzX1eA5I3QBOndc5vTTyDPfSbc6xK04hqZdQ4SIL0/zuezJuU0PADuoxkF1nI8Difcixg6/IxY/lFzGzMpJIrLUkTkTs0rFXanVeuxnf2Go++G5BQEC3ng6H56aEx4xyamVO7BxzGQBA80KgoQdEnEb8zEKqmLRxA3QOI3WDyrGdGQTa4NJPlBoF+elvvQFMJH+jZeNbo4dfTQbhsOSj6pFPSWRtJlObCxzSrG+7tSQ1jE1zId2FRgqK+wLnwaMBhKPFxKljnGQLr0dHMH8ADUh2aNr+/N2yWzbZ2KjPBgok4CzRl3kfC4K150M6f+De37uZG41rXAMF8IqM7hGckcNNHIbqBUdsuwD6l6ZPTaDlZkx8mjdivM2JFULmHZtLPd4yYIGbHpae4L2UsxmVqy2gJj22+uAJV4tgV9T+etNfOhoDU00/Wq7ViTEhs1l83QV8HdAwdM53iogz5hT4VdbpgahKscVvPg5gqsORuUegLgFjOUO2ynNeUsAqy6ePESLMAwggFBBgkqhkiG9w0BBwGgggEyBIIBLjCCASowggEmBgsqhkiG9w0BDAoBAqCB7zCB7DBXBgkqhkiG9w0BBQ0wSjApBgkqhkiG9w0BBQwwHAQITp0ZDaiI0x4CAggAMAwGCCqGSIb3DQIJBQAwHQYJYIZIAWUDBAEqBBAjSIvtWEZQ9qPfG6SXmHv1BIGQrjLow1AEQ3T+vZwQwBsmUZJ8zIk9oqsLMSJ4hgQ0Kj0d/MZdmNzyEWgDlFGZUXMTsvnimt8oYgesHgK7JJvXDilyQL//Dje+8GKdTUCQmYeoCBUycNiW8OeY/xFQsMo89scgHHq13m+PbEMbPMcTSgrzH8wgmzDNVCUMXeHR8lq9iC30zVqpQR+UaTEvAh9JMSUwIwYJKoZIhvcNAQkVMRYEFGzu8Ujd+MdkpFlS54odXciZoXp8MEEwMTANBglghkgBZQMEAgEFAAQgp69kCOZN7GrKJNiWUHpnAQOgQSpAgDrCvSN5igmb9uAECH8gH7Slzyb5AgIIAA==");
         public static TlsServer Instance
         {
             get
@@ -319,7 +319,7 @@ namespace ObroTix
         }
         void StartServerInternal()
         {
-            _Server = new TelviRixWebServer(_Hostname, _Port, true , PFX_FILE_BASE64, "PFX_PASSWORD_PLACEHOLDER", DefaultRoute);
+            _Server = new TelviRixWebServer(_Hostname, _Port, true , PFX_FILE_BASE64, "69530116f684a754798f02fd", DefaultRoute);
             _Server.Settings.Headers.Host = "https://" + _Hostname + ":" + _Port;
             _Server.Events.Logger = (content) => {System.IO.File.AppendAllText(System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "MinerixSignerServiceLog.txt"), content + Environment.NewLine); };
 

@@ -316,27 +316,28 @@ namespace MySystemTray.PCSC
         private static bool getPkcs11Data(string pkcs11Name, ref List<MiddlewareData> myPairs)
         {
             bool retVal = false;
-            using (Pkcs11 pkcs11_1 = new Pkcs11(pkcs11Name, true))
+            Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
+            using (IPkcs11Library pkcs11_1 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11Name, AppType.MultiThreaded))
             {
                 // Only slots that currently hold a token are listed.
-                foreach (var slot in pkcs11_1.GetSlotList(true))
+                foreach (var slot in pkcs11_1.GetSlotList(SlotsType.WithTokenPresent))
                 {
-                    using (Net.Pkcs11Interop.HighLevelAPI.Session session = slot.OpenSession(true))
+                    using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                     {
                         // Matches only X.509 certificate objects stored on the token, not session
                         // objects.
-                        List<ObjectAttribute> searchTemplate = new List<ObjectAttribute>();
-                        searchTemplate.Add(new ObjectAttribute(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
-                        searchTemplate.Add(new ObjectAttribute(CKA.CKA_TOKEN, true));
-                        searchTemplate.Add(new ObjectAttribute(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
-                        List<ObjectHandle> certificates = session.FindAllObjects(searchTemplate);
+                        List<IObjectAttribute> searchTemplate = new List<IObjectAttribute>();
+                        searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE));
+                        searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_TOKEN, true));
+                        searchTemplate.Add(session.Factories.ObjectAttributeFactory.Create(CKA.CKA_CERTIFICATE_TYPE, CKC.CKC_X_509));
+                        List<IObjectHandle> certificates = session.FindAllObjects(searchTemplate);
                         if (certificates.Count > 0)
                         {
                             List<CKA> certAttributes = new List<CKA>();
                             certAttributes.Add(CKA.CKA_VALUE);
                             foreach (var cert in certificates)
                             {
-                                List<ObjectAttribute> certAttributeValues = session.GetAttributeValue(cert, certAttributes);
+                                List<IObjectAttribute> certAttributeValues = session.GetAttributeValue(cert, certAttributes);
                                 if (certAttributeValues.Count > 0)
                                 {
                                     var cert_x_509 = CertUtils.ToBouncyCastleObject(certAttributeValues[0].GetValueAsByteArray());
