@@ -75,6 +75,7 @@ namespace Org.PIS.PDF
             {
                 PdfStamper stamper = PdfStamper.CreateSignature(pdfReader, signedPdf, '\0', null, true);
                 PdfSignatureAppearance appearance = stamper.SignatureAppearance;
+                appearance.Acro6Layers = true;
                 appearance.SetVisibleSignature(new Rectangle(coordinates.Llx, coordinates.Lly, coordinates.Urx, coordinates.Ury), coordinates.Page, null);
                 if (name != null)
                 {
