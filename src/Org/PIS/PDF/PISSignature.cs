@@ -40,20 +40,13 @@ namespace Org.PIS.PDF
                     session.Login(CKU.CKU_USER, pin);
                     try
                     {
-                        IObjectAttributeFactory attributes = session.Factories.ObjectAttributeFactory;
-                        IObjectHandle? certHandle = session.FindAllObjects(new List<IObjectAttribute> {
-                            attributes.Create(CKA.CKA_CLASS, CKO.CKO_CERTIFICATE),
-                            attributes.Create(CKA.CKA_VALUE, certificate)
-                        }).FirstOrDefault();
+                        IObjectHandle? certHandle = FindObject(session, CKO.CKO_CERTIFICATE, CKA.CKA_VALUE, certificate);
                         if (certHandle == null)
                         {
                             throw new Exception("Zadati sertifikat nije pronadjen na smart kartici");
                         }
                         byte[] id = session.GetAttributeValue(certHandle, new List<CKA> { CKA.CKA_ID })[0].GetValueAsByteArray();
-                        IObjectHandle? keyHandle = session.FindAllObjects(new List<IObjectAttribute> {
-                            attributes.Create(CKA.CKA_CLASS, CKO.CKO_PRIVATE_KEY),
-                            attributes.Create(CKA.CKA_ID, id)
-                        }).FirstOrDefault();
+                        IObjectHandle? keyHandle = FindObject(session, CKO.CKO_PRIVATE_KEY, CKA.CKA_ID, id);
                         if (keyHandle == null)
                         {
                             throw new Exception("Privatni kljuc zadatog sertifikata nije pronadjen na smart kartici");
@@ -66,6 +59,15 @@ namespace Org.PIS.PDF
                     }
                 }
             }
+        }
+
+        private static IObjectHandle? FindObject(ISession session, CKO objectClass, CKA attribute, byte[] value)
+        {
+            IObjectAttributeFactory attributes = session.Factories.ObjectAttributeFactory;
+            return session.FindAllObjects(new List<IObjectAttribute> {
+                attributes.Create(CKA.CKA_CLASS, objectClass),
+                attributes.Create(attribute, value)
+            }).FirstOrDefault();
         }
 
         private static byte[] SignPdf(byte[] pdf, IExternalSignature signature, Org.BouncyCastle.X509.X509Certificate certificate, PdfPageCoordinates coordinates, string tsaUrl, byte[] tsaPfx, string tsaPfxPwd, string[] name, byte[] picture)
