@@ -10,8 +10,9 @@ namespace MySystemTray
         static void Main()
         {
             ManualResetEventSlim stop = new ManualResetEventSlim();
-            using (PosixSignalRegistration sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; stop.Set(); }))
-            using (PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.Set(); }))
+            Action<PosixSignalContext> onSignal = context => { context.Cancel = true; stop.Set(); };
+            using (PosixSignalRegistration sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, onSignal))
+            using (PosixSignalRegistration sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, onSignal))
             {
                 TlsServer server = TlsServer.Instance;
                 Console.WriteLine("Servis slusa na https://localhost:5123, aktivan: " + server.isInstanceLive());
