@@ -100,7 +100,7 @@ namespace ObroTix
                 {
                     byte[] rawBody = ctx.Request.DataAsBytes;
                     string strbody = Encoding.UTF8.GetString(rawBody);
-                    JsonDocument root = JsonDocument.Parse(strbody);
+                    using JsonDocument root = JsonDocument.Parse(strbody);
                     string? library = null;
                     string? reader = null;
                     string? label = null;
