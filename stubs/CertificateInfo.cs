@@ -1,9 +1,9 @@
-// Replacement for CertificateInfo of PIS.text.pdf.security, which is not served here: only the
+// Replacement for iTextSharp's CertificateInfo, which iTextSharp.LGPLv2.Core lacks: only the
 // members SmartCardUtil calls, handing on to iTextSharp.LGPLv2.Core's PdfPkcs7.
 using iTextSharp.text.pdf;
 using Org.BouncyCastle.X509;
 
-namespace PIS.text.pdf.security
+namespace iTextSharp.text.pdf.security
 {
     public static class CertificateInfo
     {

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using TrustItPcsc;
+using PCSC;
 using Net.Pkcs11Interop.Common;
 using Net.Pkcs11Interop.HighLevelAPI.MechanismParams;
 using Net.Pkcs11Interop.HighLevelAPI;
-using PIS.text.pdf.security;
+using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.Cms;
 using Org.BouncyCastle.Utilities.Encoders;
 using Org.BouncyCastle.X509.Store;

@@ -1,8 +1,8 @@
-// Stand-in for the TrustItPcsc PC/SC card-reader library (a device): just the members SmartCardUtil
+// Stand-in for the PC/SC card-reader library PCSC (a device): just the members SmartCardUtil
 // uses. There is no card reader here, so every transmit answers NoSmartcard.
 using System;
 
-namespace TrustItPcsc
+namespace PCSC
 {
     public enum Error
     {
