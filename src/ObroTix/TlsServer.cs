@@ -266,11 +266,11 @@ namespace ObroTix
                         await ctx.Response.SendAsync(errorMessage);
                         return;
                     }
-                    byte[] certasbyte1 = Org.BouncyCastle.Utilities.Encoders.Base64.Decode(base64Certificate);
+                    byte[] certificateBytes = Org.BouncyCastle.Utilities.Encoders.Base64.Decode(base64Certificate);
                     byte[]? signedPdf = null;
                     try
                     {
-                        signedPdf = PISSignature.DigitalSignaturePdf1(library, pdfValue, pin, reader, label, serialNumber, certasbyte1, pageCoordinates[0], tsaUrl, tsaPfx, tsaPfxPwd, name, picture);
+                        signedPdf = PISSignature.DigitalSignaturePdf1(library, pdfValue, pin, reader, label, serialNumber, certificateBytes, pageCoordinates[0], tsaUrl, tsaPfx, tsaPfxPwd, name, picture);
                     }
                     catch (Exception ex)
                     {
@@ -299,10 +299,10 @@ namespace ObroTix
                 }
                 if (ctx.Request.Url.WithoutQuery.Equals("/GetVersion"))
                 {
-                    var subKatListJSON = System.Text.Json.JsonSerializer.Serialize(new { onmagic = "1.0"}, (JsonSerializerOptions?)null);
+                    var versionJson = JsonSerializer.Serialize(new { onmagic = "1.0"});
                     ctx.Response.StatusCode = 200;
                     ctx.Response.ContentType = "text/plain";
-                    await ctx.Response.SendAsync(subKatListJSON);
+                    await ctx.Response.SendAsync(versionJson);
                     return;
                 }
                 ctx.Response.StatusCode = 404;
