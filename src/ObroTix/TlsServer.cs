@@ -270,7 +270,7 @@ namespace ObroTix
                     byte[]? signedPdf = null;
                     try
                     {
-                        signedPdf = PISSignature.DigitalSignaturePdf1(library, pdfValue, pin, reader, label, serialNumber, certificateBytes, pageCoordinates[0], tsaUrl, tsaPfx, tsaPfxPwd, name, picture);
+                        signedPdf = PISSignature.DigitalSignaturePdf(library, pdfValue, pin, reader, label, serialNumber, certificateBytes, pageCoordinates[0], tsaUrl, tsaPfx, tsaPfxPwd, name, picture);
                     }
                     catch (Exception ex)
                     {

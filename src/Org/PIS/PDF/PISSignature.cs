@@ -22,7 +22,7 @@ namespace Org.PIS.PDF
         /// found by reader, label and serial number. The signature is visible on the given page and
         /// rectangle, and gets a time stamp when tsaUrl is set.
         /// </summary>
-        public static byte[] DigitalSignaturePdf1(string library, byte[] pdf, string pin, string reader, string label, string serialNumber, byte[] certificate, PdfPageCoordinates coordinates, string tsaUrl, byte[] tsaPfx, string tsaPfxPwd, string[] name, byte[] picture)
+        public static byte[] DigitalSignaturePdf(string library, byte[] pdf, string pin, string reader, string label, string serialNumber, byte[] certificate, PdfPageCoordinates coordinates, string tsaUrl, byte[] tsaPfx, string tsaPfxPwd, string[] name, byte[] picture)
         {
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
             using (IPkcs11Library pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, library, AppType.MultiThreaded))
