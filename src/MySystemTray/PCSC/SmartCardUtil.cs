@@ -317,10 +317,10 @@ namespace MySystemTray.PCSC
         {
             bool retVal = false;
             Pkcs11InteropFactories factories = new Pkcs11InteropFactories();
-            using (IPkcs11Library pkcs11_1 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11Name, AppType.MultiThreaded))
+            using (IPkcs11Library pkcs11Library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, pkcs11Name, AppType.MultiThreaded))
             {
                 // Only slots that currently hold a token are listed.
-                foreach (var slot in pkcs11_1.GetSlotList(SlotsType.WithTokenPresent))
+                foreach (var slot in pkcs11Library.GetSlotList(SlotsType.WithTokenPresent))
                 {
                     using (ISession session = slot.OpenSession(SessionType.ReadOnly))
                     {
