@@ -1,6 +1,5 @@
 // Replacement for iTextSharp's CertificateInfo, which iTextSharp.LGPLv2.Core lacks: only the
 // members SmartCardUtil calls, handing on to iTextSharp.LGPLv2.Core's PdfPkcs7.
-using iTextSharp.text.pdf;
 using Org.BouncyCastle.X509;
 
 namespace iTextSharp.text.pdf.security
